@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -54,6 +55,32 @@ public class JobTests
         int[] ws = { 40, 40, 40, 46, 46, 46 };
         for (int i = 0; i < 6; i++)
             Assert.Equal(new Rectangle(xs[i], 0, ws[i], 40), r[i]);
+    }
+
+    // 作业 5–6：拖动标题栏空白处移动窗口，双击后程序仍在运行
+    [Fact]
+    public void DragMovesWindowAndDoubleClickKeepsItRunning()
+    {
+        using (var v = new Viewer())
+        {
+            Point from = v.On(() => v.Form.Location);
+            Point p = v.On(() => v.TitleBar.PointToScreen(new Point(300, 15)));
+            Xdotool($"mousemove {p.X} {p.Y} mousedown 1 sleep 0.3 mousemove {p.X + 100} {p.Y + 60} sleep 0.3 mouseup 1");
+            Point to = from;
+            for (int i = 0; i < 40 && to == from; i++) { Thread.Sleep(50); to = v.On(() => v.Form.Location); }
+            Assert.Equal(new Point(from.X + 100, from.Y + 60), to);
+
+            Xdotool("click --repeat 2 --delay 80 1");
+            Thread.Sleep(1000);
+            Assert.True(v.Thread.IsAlive, "program ended: " + v.Error);
+            Assert.True(v.On(() => v.Form.Visible));
+        }
+    }
+
+    static void Xdotool(string args)
+    {
+        using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }))
+            p.WaitForExit();
     }
 
     // 作业 10：安装包链接被取消、下载到 <temp>/aish-ie-dl/ 并提示运行
