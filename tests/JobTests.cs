@@ -26,7 +26,8 @@ public class JobTests
                 @"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
                 Assert.Equal(11001, k.GetValue(Path.GetFileName(Application.ExecutablePath)));
 
-            Assert.NotSame(new Form().Icon, v.On(() => v.Form.Icon));
+            using (var plain = new Form())
+                Assert.NotSame(plain.Icon, v.On(() => v.Form.Icon));   // 不是默认图标
 
             Panel bar = v.TitleBar;
             int w = v.On(() => bar.Width);
@@ -96,8 +97,9 @@ public class JobTests
             object[] a = v.Call("BeforeNavigate2", null, server.Url + "pkg/" + name, null, null, null, null, false);
             Assert.Equal(true, a[6]);
             Assert.Equal(body, File.ReadAllBytes(saved));
-            Assert.Equal(2, v.Boxes.Count == 1 ? v.Boxes[0].Buttons : -1);   // 是 / 否
-            Assert.Contains(saved, v.Boxes[0].Text);
+            var box = Assert.Single(v.Boxes);
+            Assert.Equal(2, box.Buttons);   // 是 / 否
+            Assert.Contains(saved, box.Text);
             File.Delete(saved);
         }
     }
@@ -118,8 +120,9 @@ public class JobTests
             a = v.Call("BeforeNavigate2", null, url, null, null, null, null, false);
             Assert.Equal(true, a[6]);
             Assert.Equal(1, server.Requests);
-            Assert.Equal(1, v.Boxes.Count == 1 ? v.Boxes[0].Buttons : -1);   // 确定
-            Assert.Contains(url, v.Boxes[0].Text);
+            var box = Assert.Single(v.Boxes);
+            Assert.Equal(1, box.Buttons);   // 确定
+            Assert.Contains(url, box.Text);
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "aish-ie-dl", Path.GetFileName(url))));
         }
     }
