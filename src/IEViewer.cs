@@ -296,7 +296,6 @@ internal static class IEViewer
                 System.Diagnostics.ProcessStartInfo psi =
                     new System.Diagnostics.ProcessStartInfo(path);
                 psi.UseShellExecute = true;
-                psi.Verb = "runas";   // 需管理员权限时自动拉起 UAC
                 System.Diagnostics.Process.Start(psi);
             }
             catch
