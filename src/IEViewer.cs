@@ -402,8 +402,8 @@ internal static class IEViewer
             int avail = rs[BTN_BACK].X - 12;   // 后退键左缘 - 左内距
             using (Font tf = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold))
             using (SolidBrush tb = new SolidBrush(Txt))
+            using (StringFormat ts = new StringFormat())
             {
-                StringFormat ts = new StringFormat();
                 ts.LineAlignment = StringAlignment.Center;
                 ts.Trimming = StringTrimming.EllipsisCharacter;
                 ts.FormatFlags = StringFormatFlags.NoWrap;
