@@ -535,8 +535,8 @@ internal static class IEViewer
             try
             {
                 IConnectionPointContainer cpc = wb.ActiveXInstance as IConnectionPointContainer;
-                Guid ie = typeof(DWebBrowserEvents2).GUID;
-                cpc.FindConnectionPoint(ref ie, out cp);
+                Guid iid = typeof(DWebBrowserEvents2).GUID;
+                cpc.FindConnectionPoint(ref iid, out cp);
                 cp.Advise(sink, out cookie);
             }
             catch { }
