@@ -11,7 +11,7 @@ using Xunit;
 
 public class JobTests
 {
-    // 作业 1–4：无边框 1280×840 窗口、IE11 注册表值、图标、关闭按钮变红并结束 Main
+    // 无边框 1280×840 窗口、IE11 注册表值、图标、关闭按钮变红并结束 Main
     [Fact]
     public void StartBuildsWindowAndCloseButtonEndsMain()
     {
@@ -47,7 +47,7 @@ public class JobTests
         }
     }
 
-    // 作业 4：按钮位置
+    // 按钮位置
     [Fact]
     public void ButtonRectsLineUpFromTheRight()
     {
@@ -58,7 +58,7 @@ public class JobTests
             Assert.Equal(new Rectangle(xs[i], 0, ws[i], 40), r[i]);
     }
 
-    // 作业 5–6：拖动标题栏空白处移动窗口，双击后程序仍在运行
+    // 拖动标题栏空白处移动窗口，双击后程序仍在运行
     [Fact]
     public void DragMovesWindowAndDoubleClickKeepsItRunning()
     {
@@ -84,7 +84,7 @@ public class JobTests
             p.WaitForExit();
     }
 
-    // 作业 10：安装包链接被取消、下载到 <temp>/aish-ie-dl/ 并提示运行
+    // 安装包链接被取消、下载到 <temp>/aish-ie-dl/ 并提示运行
     [Fact]
     public void InstallerLinkIsDownloadedAndOffered()
     {
@@ -104,7 +104,7 @@ public class JobTests
         }
     }
 
-    // 作业 10：普通网页放行；下载失败时警告并带上网址，不留文件
+    // 普通网页放行；下载失败时警告并带上网址，不留文件
     [Fact]
     public void PlainPagePassesAndFailedDownloadWarns()
     {
@@ -127,7 +127,7 @@ public class JobTests
         }
     }
 
-    // 作业 10 的判定规则：只看路径的扩展名，不分大小写
+    // 安装包链接的判定规则：只看路径的扩展名，不分大小写
     [Fact]
     public void InstallerUrlRule()
     {
@@ -140,7 +140,7 @@ public class JobTests
         Assert.False(isInstaller(""));
     }
 
-    // 作业 11–12：弹窗取消（转本窗口），下载从不取消
+    // 弹窗取消（转本窗口），下载从不取消
     [Fact]
     public void PopupIsCancelledAndDownloadsPass()
     {
